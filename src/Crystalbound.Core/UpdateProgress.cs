@@ -1,0 +1,3 @@
+namespace Crystalbound.Core;
+
+public sealed record UpdateProgress(string Message, long Done, long Total);
