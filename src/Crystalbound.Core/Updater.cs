@@ -239,7 +239,7 @@ public sealed class Updater
             {
                 continue;
             }
-            if (current != entry.File.Sha256)
+            if (!string.Equals(current, entry.File.Sha256, StringComparison.OrdinalIgnoreCase))
             {
                 throw new IOException(
                     "Recovery found an externally changed file: " + entry.File.Path +
