@@ -16,12 +16,13 @@ void Save(string relative, byte[] content)
     Directory.CreateDirectory(Path.GetDirectoryName(path)!);
     File.WriteAllBytes(path, content);
 }
+ReleaseFile Entry(string path, byte[] content) =>
+    new(path, content.Length, Convert.ToHexString(SHA256.HashData(content)).ToLowerInvariant());
 ReleaseFile Publish(string feed, string path, string text)
 {
-    byte[] content = Encoding.UTF8.GetBytes(text);
-    string sha256 = Convert.ToHexString(SHA256.HashData(content)).ToLowerInvariant();
-    Save(feed + "/objects/" + sha256, content);
-    return new ReleaseFile(path, content.Length, sha256);
+    ReleaseFile entry = Entry(path, Encoding.UTF8.GetBytes(text));
+    Save(feed + "/objects/" + entry.Sha256, Encoding.UTF8.GetBytes(text));
+    return entry;
 }
 void Sign<T>(string feed, T document)
 {
@@ -47,7 +48,7 @@ Sign("feeds/game", new ReleaseManifest
     Sequence = 1,
     Release = "Example release 1",
     ExpiresUtc = DateTimeOffset.UtcNow.AddDays(1),
-    Baseline = [new ReleaseFile("ROM/0/0.DAT", baseGame.Length, Convert.ToHexString(SHA256.HashData(baseGame)))],
+    Baseline = [Entry("ROM/0/0.DAT", baseGame)],
     Files = [Publish("feeds/game", "ROM/1/5.DAT", "patched table"), Publish("feeds/game", "ROM/1/6.DAT", "new table")],
 });
 Save("crystalbound.json", Encoding.UTF8.GetBytes(Wire.Write(new Deployment
