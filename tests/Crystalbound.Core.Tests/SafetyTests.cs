@@ -15,6 +15,7 @@ public class SafetyTests
         Directory.CreateDirectory(workspace.Path("elsewhere"));
         Directory.CreateSymbolicLink(workspace.Path("ROM9"), workspace.Path("elsewhere"));
         Assert.Throws<IOException>(() => SafeFiles.Resolve(workspace.Root, "ROM9/1/5.DAT"));
+        Assert.Equal(workspace.Path("ROM9/game/ROM/1/5.DAT"), SafeFiles.Resolve(workspace.Path("ROM9/game"), "ROM/1/5.DAT"));
 
         Assert.True(SafeFiles.IsManaged("rom2/10/7.dat"));
         Assert.True(SafeFiles.IsManaged(".crystalbound/runtime/Crystalbound.Game.exe"));

@@ -23,7 +23,7 @@ public static partial class SafeFiles
 
     public static void RejectLinks(string root, string path)
     {
-        for (string? current = path; current is not null; current = Path.GetDirectoryName(current))
+        for (string? current = path; current is not null && !string.Equals(current, Path.TrimEndingDirectorySeparator(root), StringComparison.OrdinalIgnoreCase); current = Path.GetDirectoryName(current))
         {
             if ((File.Exists(current) || Directory.Exists(current)) && (File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0)
                 throw new IOException("Updates cannot follow symbolic links or junctions: " + current);
