@@ -9,9 +9,9 @@ public static class Wire {
 }
 
 public sealed class LauncherUpdate {
-    Deployment ci;
+    Deployment config;
     public LauncherUpdate(string root, Deployment config) {
-        ci = config;
+        this.config = config;
         Root = Path.GetFullPath(root);
     }
     public string Root { get; }
@@ -31,10 +31,10 @@ public sealed class LauncherUpdate {
     }
     public async Task<(SignedEnvelope, LauncherRelease)> ReadAsync(ReleaseSource source, CancellationToken ct) {
         var envelope = Wire.Read<SignedEnvelope>(System.Text.Encoding.UTF8.GetString(await source.ReadAsync("manifest.json", 65_536, ct)));
-        return (envelope, LauncherRelease.Verify(envelope, ci, DateTimeOffset.UtcNow, false));
+        return (envelope, LauncherRelease.Verify(envelope, config, DateTimeOffset.UtcNow, false));
     }
     public bool Needed(LauncherRelease release, Version current, bool retry = false) {
-        string installedPath = State("installed-" + ci.Channel + ".json");
+        string installedPath = State("installed-" + config.Channel + ".json");
         if (File.Exists(installedPath)) {
             var installed = Wire.Read<LauncherInstalled>(File.ReadAllText(installedPath));
             if (release.Sequence < installed.Sequence || release.Sequence == installed.Sequence && release.Executable.Sha256 != installed.Sha256)
@@ -50,7 +50,7 @@ public sealed class LauncherUpdate {
         IProgress<UpdateProgress>? progress = null, CancellationToken ct = default) {
         assertClosed();
         if (Pending() is not null) throw new IOException("A launcher update needs recovery before another can begin.");
-        var release = LauncherRelease.Verify(envelope, ci, DateTimeOffset.UtcNow, false);
+        var release = LauncherRelease.Verify(envelope, config, DateTimeOffset.UtcNow, false);
         if (!Needed(release, current, true)) throw new InvalidDataException("This launcher is already current.");
         var drive = new DriveInfo(Path.GetPathRoot(Root)!);
         if (drive.AvailableFreeSpace < release.Executable.Size * 2 + new FileInfo(Target).Length * 3 + 100L * 1024 * 1024)
@@ -94,7 +94,7 @@ public sealed class LauncherUpdate {
         if (await SafeFiles.HashAsync(SafeFiles.Resolve(Root, "crystalbound.json"), default) != pending.ConfigHash)
             throw new IOException("Launcher configuration changed during the update. Backups are retained for review.");
         var envelope = Wire.Read<SignedEnvelope>(File.ReadAllText(Transaction(pending.Id, "manifest.json")));
-        var release = LauncherRelease.Verify(envelope, ci, DateTimeOffset.UtcNow, recovery);
+        var release = LauncherRelease.Verify(envelope, config, DateTimeOffset.UtcNow, recovery);
         if (await SafeFiles.HashAsync(Transaction(pending.Id, "backup.exe"), default) != pending.OriginalHash)
             throw new IOException("Launcher recovery backup failed verification.");
         return release;
@@ -123,7 +123,7 @@ public sealed class LauncherUpdate {
         var health = Wire.Read<LauncherInstalled>(File.ReadAllText(Transaction(pending.Id, "healthy.json")));
         if (health != new LauncherInstalled(release.Sequence, release.Version, release.Executable.Sha256) || !await SafeFiles.MatchesAsync(Target, release.Executable, default))
             throw new IOException("The new launcher did not complete its startup check.");
-        SafeFiles.AtomicText(State("installed-" + ci.Channel + ".json"), Wire.Write(health));
+        SafeFiles.AtomicText(State("installed-" + config.Channel + ".json"), Wire.Write(health));
         SafeFiles.AtomicText(Transaction(pending.Id, "completed.json"), Wire.Write(health));
         File.Delete(State("pending.json"));
         if (File.Exists(State("failed.json"))) File.Delete(State("failed.json"));
