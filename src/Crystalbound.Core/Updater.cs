@@ -171,11 +171,11 @@ public sealed class Updater
             {
                 assertGameClosed();
                 var target = SafeFiles.Resolve(root, entry.File.Path);
-                var current = entry.OriginalHash is null
+                var changed = entry.OriginalHash is null
                     ? File.Exists(target)
                     : !File.Exists(target) ||
                           await SafeFiles.HashAsync(target) != entry.OriginalHash;
-                if (current)
+                if (changed)
                 {
                     throw new IOException(
                         "A game file changed during the update. " +
