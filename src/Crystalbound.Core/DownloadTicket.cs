@@ -32,7 +32,7 @@ public sealed record DownloadTicket(string Token, DateTimeOffset ExpiresUtc)
             using JsonDocument header = JsonDocument.Parse(Decode(pieces[0]));
             using JsonDocument payload = JsonDocument.Parse(Decode(pieces[1]));
             JsonElement claims = payload.RootElement;
-            long notBefore = claims.GetProperty("iat").GetInt64();
+            long issuedAt = claims.GetProperty("iat").GetInt64();
             long expires = claims.GetProperty("exp").GetInt64();
             bool invalid = header.RootElement.GetProperty("alg").GetString() != "HS256" ||
                            header.RootElement.GetProperty("typ").GetString() != "JWT" ||
@@ -41,9 +41,9 @@ public sealed record DownloadTicket(string Token, DateTimeOffset ExpiresUtc)
                            claims.GetProperty("sub").GetString() != accountId.ToString(System.Globalization.CultureInfo.InvariantCulture) ||
                            claims.GetProperty("scope").GetString() != "download" ||
                            claims.GetProperty("channel").GetString() != config.Channel ||
-                           notBefore <= 0 || notBefore > now.ToUnixTimeSeconds() + 30 ||
-                           expires <= now.ToUnixTimeSeconds() + 10 || expires <= notBefore ||
-                           expires - notBefore > 900;
+                           issuedAt <= 0 || issuedAt > now.ToUnixTimeSeconds() + 30 ||
+                           expires <= now.ToUnixTimeSeconds() + 10 || expires <= issuedAt ||
+                           expires - issuedAt > 900;
             if (invalid) throw new InvalidDataException();
             return new DownloadTicket(token, DateTimeOffset.FromUnixTimeSeconds(expires));
         }
