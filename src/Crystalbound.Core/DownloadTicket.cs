@@ -1,7 +1,3 @@
-using System.Buffers.Binary;
-using System.IO;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 

@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace Crystalbound.Core;
 
 public sealed record Deployment

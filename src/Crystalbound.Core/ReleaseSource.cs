@@ -1,7 +1,5 @@
 using System.Security.Cryptography;
-using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Net.Http.Headers;
 
 namespace Crystalbound.Core;
 

@@ -1,8 +1,5 @@
 namespace Crystalbound.Core;
 
-using System.Security.Cryptography;
-using System.Text.Json;
-
 public sealed class Updater
 {
     private readonly string root;
